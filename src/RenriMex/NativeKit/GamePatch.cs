@@ -118,6 +118,58 @@ namespace RenriMex.NativeKit
     }
 
     /// <summary>
+    /// Applies every [GamePatch] class of an assembly: the game member named by each attribute gets
+    /// the class's static Prefix, Postfix, Transpiler and Finalizer.
+    /// </summary>
+    internal static class GamePatches
+    {
+        private const BindingFlags All = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
+
+        /// <summary>
+        /// Patches through the loader's copy of Harmony when it is there and no patch method names
+        /// a type of the bundled Harmony; else through <paramref name="harmony"/>.
+        /// </summary>
+        internal static void Apply(Harmony harmony, Assembly assembly)
+        {
+            var loader = LoaderCopy.TryCreate(harmony.Id);
+            foreach (var cls in assembly.GetTypes())
+            {
+                foreach (var patch in cls.GetCustomAttributes<GamePatchAttribute>(false))
+                {
+                    string name = $"{patch.Type?.FullName}.{patch.Member} ({patch.Kind})";
+                    MethodBase original;
+                    try { original = Find(patch); }
+                    catch (Exception e) { throw new GamePatchException("could not find " + name, e); }
+                    if (original == null) throw new GamePatchException(name + " is not there", null);
+                    var methods = new[] { "Prefix", "Postfix", "Transpiler", "Finalizer" }
+                        .Select(m => cls.GetMethod(m, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static)).ToArray();
+                    try
+                    {
+                        if (loader != null && !methods.Any(LoaderCopy.TouchesOwnHarmony)) loader.Patch(original, methods);
+                        else harmony.Patch(original, Wrap(methods[0]), Wrap(methods[1]), Wrap(methods[2]), Wrap(methods[3]));
+                    }
+                    catch (Exception e) { throw new GamePatchException("could not patch " + name, e); }
+                }
+            }
+        }
+
+        private static MethodBase Find(GamePatchAttribute patch)
+        {
+            switch (patch.Kind)
+            {
+                case GamePatchKind.Getter: return patch.Type.GetProperty(patch.Member, All)?.GetGetMethod(true);
+                case GamePatchKind.Setter: return patch.Type.GetProperty(patch.Member, All)?.GetSetMethod(true);
+                case GamePatchKind.Constructor:
+                    return patch.Type.GetConstructor(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, null, patch.Args ?? Type.EmptyTypes, null);
+                default:
+                    return patch.Args == null ? patch.Type.GetMethod(patch.Member, All) : patch.Type.GetMethod(patch.Member, All, null, patch.Args, null);
+            }
+        }
+
+        private static HarmonyMethod Wrap(MethodInfo m) => m == null ? null : new HarmonyMethod(m);
+    }
+
+    /// <summary>
     /// Patching could not proceed.
     /// </summary>
     internal sealed class GamePatchException : Exception

@@ -14,6 +14,7 @@ namespace RenriMex.NativeKit {
         Constructor = 3,
     }
 
+    /// <summary>The full mod API (v1).</summary>
     public interface IModHost {
         string ModId { get; }
         string Route { get; }
@@ -24,6 +25,10 @@ namespace RenriMex.NativeKit {
         void ScheduleEvery(int intervalTicks, Action work);
         void AddDevCommand(string category, string label, Action action);
         void AddPlayerCommand(string category, string label, Action action);
+        /// <summary>Publish one validated, versioned fact under THIS mod's identity (read-only).
+        /// provide() is called only at (re)computation; every other read serves the cached value.
+        /// unit = display unit for the settings announcement; scalar + scalarMin/Max opt it into
+        /// the declared toast feed; refreshEveryTicks &lt;= 0 = lazy/on-demand.</summary>
         void PublishCapability<T>(string owner, string name, int version, Func<T> provide, T fallback, Func<T, bool> validate = null, string unit = null, Func<T, double> scalar = null, double scalarMin = double.NaN, double scalarMax = double.NaN, int refreshEveryTicks = 0);
         /// <summary>
         /// Raid queries with owner, capability name and version 1, and reads value only when this
@@ -42,10 +47,21 @@ namespace RenriMex.NativeKit {
         void Emit(string eventName, object data = null);
     }
 
+    /// <summary>Live settings value — read properties, don't cache.</summary>
     public interface ISetting {
         bool Bool { get; }
         double Number { get; }
         int Int { get; }
         int Index { get; }
+    }
+
+    /// <summary>
+    /// What a game load hands to a save participant's load callback: whether the save held data
+    /// under the participant's key, and that data.
+    /// </summary>
+    public sealed class SaveLoad {
+        public SaveLoad(bool existed, string data) { Existed = existed; Data = data; }
+        public bool Existed { get; }
+        public string Data { get; }
     }
 }

@@ -63,7 +63,7 @@ namespace Ascent.Worlds
 
     public sealed class NotificationManager
     {
-        /// <summary>Saved with the world.</summary>
+        /// <summary>The game saves this list with the world; the stand-in's save keeps the clock only.</summary>
         private readonly List<Notification> notifications = new List<Notification>();
 
         /// <summary>The game's screen shows each notice as it is posted.</summary>

@@ -52,11 +52,11 @@ namespace RenriMex.Raiders.Tests
             return Colony.NewGame();
         }
 
-        /// <summary>Copies the built mod folder's Assemblies and Textures (or those of another installed folder) into a new folder.</summary>
-        public static string Install(string dir = null, string from = null)
+        /// <summary>Copies the built mod folder's Assemblies and Textures into a new folder.</summary>
+        public static string Install(string dir = null)
         {
             dir ??= Directory.CreateTempSubdirectory("raiders-mod-").FullName;
-            from ??= typeof(Game).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == "RaidersModDir").Value;
+            string from = typeof(Game).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == "RaidersModDir").Value;
             foreach (string sub in new[] { "Assemblies", "Textures" })
             {
                 Directory.CreateDirectory(Path.Combine(dir, sub));

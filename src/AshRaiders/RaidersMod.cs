@@ -97,7 +97,7 @@ namespace AshRaiders
                 catch (Exception e) { Log("[settings] skipped: " + e.GetType().Name + " — " + e.Message); }
 
                 // Raid state persists per save.
-                host.RegisterSaveData(ModId, 1, Raid.SaveState, Raid.LoadState);
+                host.RegisterSaveData(ModId, Raid.BlobVersion, Raid.SaveState, Raid.LoadState);
                 host.AddDevCommand("Raiders", "Force a raid now", () => Raid.Spawn(Raid.RaidSize(), true));
                 DevSpawnCommands.Register(host);
 

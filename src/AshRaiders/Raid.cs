@@ -11,7 +11,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Runtime.InteropServices;
 using Dec;
 using Godot;
 using RenriMex.NativeKit;
@@ -144,7 +143,7 @@ namespace AshRaiders {
                 tier = Math.Max(0d, t);
                 // The total is optional: a failed or non-finite query leaves it 0 while the method
                 // still returns true. A value above long.MaxValue is capped before the cast.
-                if(h.TryQuery<double>("renrimex.wealth", "colony.net_worth.total", 1, out double tot) && !double.IsNaN(tot) && !double.IsInfinity(tot)) total = (long)Math.Max(0d, Math.Min(tot, (double)long.MaxValue));
+                if(h.TryQuery<double>("renrimex.wealth", "colony.net_worth.total", 1, out double tot) && !double.IsNaN(tot) && !double.IsInfinity(tot)) total = (long)Math.Max(0d, Math.Min(tot, long.MaxValue));
                 return true;
             } catch(Exception ex) { RaidersMod.Log("net_worth query error: " + ex); }
             return false;
@@ -230,8 +229,7 @@ namespace AshRaiders {
             SpawnUnderCover(n, false, cover);
             // Godot's integer RandRange includes both ends, so with 3 and 6 the next raid falls 3
             // to 6 days after this one.
-            int gap = GD.RandRange(Settings.MinDaysBetween, Settings.MaxDaysBetween);
-            _nextRaidDay = day + gap;
+            _nextRaidDay = day + GD.RandRange(Settings.MinDaysBetween, Settings.MaxDaysBetween);
         }
 
         /// <summary>Dev/testing: spawn <paramref name="count"/> raiders immediately (forced, bypasses the schedule).
@@ -335,8 +333,7 @@ namespace AshRaiders {
             // The fallback is a 10 x 10 box centred on the map's middle, spanning the full map
             // height from 0.
             if(pts.Count == 0) {     // no colony yet → small central box
-                var fallSize = new Vector3I(10, sy, 10);
-                var c = map.Data.BoundsAabbI.Center; return new AabbI(new Vector3I(c.X - 5, 0, c.Z - 5), fallSize);
+                var c = map.Data.BoundsAabbI.Center; return new AabbI(new Vector3I(c.X - 5, 0, c.Z - 5), new Vector3I(10, sy, 10));
             }
             Vector3I min = pts[0].ToMapSpace(), max = min;
             foreach(Vector3 p in pts) { Vector3I m = p.ToMapSpace(); min = new Vector3I(Math.Min(min.X, m.X), Math.Min(min.Y, m.Y), Math.Min(min.Z, m.Z)); max = new Vector3I(Math.Max(max.X, m.X), Math.Max(max.Y, m.Y), Math.Max(max.Z, m.Z)); }

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.Loader;
 using HarmonyLib;
 
 namespace RenriMex.NativeKit

@@ -30,9 +30,8 @@ namespace AshRaiders
                 host.AddDevCommand("Raiders", "Spawn 1 of every gun", SpawnEveryWeapon);
                 host.AddDevCommand("Raiders", "Spawn every ammo type", SpawnEveryAmmo);
                 // A few sizes, both ways: plain, and with random weapons.
-                foreach (int n in new[] { 5, 10, 20, 30 })
+                foreach (int count in new[] { 5, 10, 20, 30 })
                 {
-                    int count = n;
                     // Sizes 5, 10, 20 and 30 each get a plain and an armed command, eight in all.
                     host.AddDevCommand("Raiders", "Force a raid — " + count + " raiders", () => ForceRaid(count));
                     host.AddDevCommand("Raiders", "Force a raid — " + count + " raiders, random weapons", () => ForceRaidArmed(count));
@@ -278,8 +277,7 @@ namespace AshRaiders
         /// <summary>The active map and a spot next to a colonist, for dropping items.</summary>
         private static bool TryGetDropPoint(out Map map, out Vector3 pos)
         {
-            // Both outs are set up front so every failing return leaves them defined.
-            map = null;
+            // pos is set up front so every failing return leaves it defined.
             pos = Vector3.Zero;
             map = World.Active?.ActiveMap;
             if (map == null) { RaidersMod.Log("[dev] no active map"); return false; }

@@ -39,8 +39,8 @@ namespace AshRaiders {
             string dllDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             // The file sits one folder above the assembly's folder; when that folder has no
             // parent, the assembly's own folder is used.
-            string modulesDir = Directory.GetParent(dllDir)?.FullName ?? dllDir;
-            return Path.Combine(modulesDir, "settings.txt");
+            string modDir = Directory.GetParent(dllDir)?.FullName ?? dllDir;
+            return Path.Combine(modDir, "settings.txt");
         }
 
         public static void Load() {

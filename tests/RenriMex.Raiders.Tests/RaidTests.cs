@@ -1,4 +1,3 @@
-using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
@@ -221,7 +220,7 @@ namespace RenriMex.Raiders.Tests
             var rifles = armed.Where(r => r.Inventory.EquippedWeapons[0]?.Dec.DecName == "Rifle").ToList();
             Assert.NotEmpty(rifles);
             Assert.All(rifles, r => Assert.Equal((30, "RifleRounds", 60),
-                (((Weapon)r.Inventory.EquippedWeapons[0]).LoadedAmmo, r.Inventory.Items.Single().Dec.DecName, r.Inventory.Items.Single().StackCount)));
+                (r.Inventory.EquippedWeapons[0].LoadedAmmo, r.Inventory.Items.Single().Dec.DecName, r.Inventory.Items.Single().StackCount)));
             // The Minigun is heavier than a raider can carry.
             Assert.DoesNotContain(armed, r => r.Inventory.EquippedWeapons[0]?.Dec.DecName == "Minigun");
             Assert.Contains("[dev] arming failed (TryEquipWeapon refused) — weapon=Minigun", Game.LogSince(mark));
